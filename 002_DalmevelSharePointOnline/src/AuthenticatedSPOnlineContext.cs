@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using Dalmevel.Exceptions;
 using Dalmevel.Exceptions.ExceptionTypes;
+using Dalmevel.Utilities;
 
 namespace Dalmevel.SharePointOnline
 {
@@ -65,6 +66,31 @@ namespace Dalmevel.SharePointOnline
             });
 
             return list;
+        }
+
+        /// <summary>
+        /// Runs a CAML view over a document library, or over one of its subfolders when one is given.
+        /// </summary>
+        /// <param name="targetLibrary">Name of the SharePoint List</param>
+        /// <param name="targetSubfolder">The subfolder below the library's root folder, or empty</param>
+        /// <param name="caml">The view XML to run</param>
+        /// <param name="resultsToFetch">The most items to return; zero or less returns all</param>
+        /// <returns>The items found</returns>
+        public IEnumerable<ListItem> SearchDocumentLibrary(string targetLibrary, string targetSubfolder, string caml, int resultsToFetch)
+        {
+            List list = GetList(targetLibrary);
+            CamlQuery camlQuery = new CamlQuery() { ViewXml = caml };
+            if (!String.IsNullOrEmpty(targetSubfolder))
+            {
+                Load(list.RootFolder, f => f.ServerRelativeUrl);
+                ExecuteQuery();
+                camlQuery.FolderServerRelativeUrl = UrlBuilder.Combine(list.RootFolder.ServerRelativeUrl, targetSubfolder);
+            }
+
+            ListItemCollection items = list.GetItems(camlQuery);
+            Load(items);
+            ExecuteQuery();
+            return resultsToFetch > 0 ? items.Take(resultsToFetch).ToList() : items.ToList();
         }
 
         public ContentType GetContentType(string targetLibrary, string contentTypeName)

@@ -27,7 +27,7 @@ namespace Dalmevel.SharePointOnline
         private const string APPID = "YOUR_APP_ID";
         private const string REFRESH_SECRET = "YOUR_REFRESH_SECRET";
 
-        private const string TokenEndPoint = "https://login.microsoftonline.com/common/oauth2/token";
+        private const string TokenEndPointKey = "TokenEndPoint";
 
         private const string DalmevelContentTypeName = "Dalmevel";     // Content type to apply to uploaded documents
 
@@ -51,6 +51,7 @@ namespace Dalmevel.SharePointOnline
 
         private string _appId = APPID;
         private int LargeFileThreshold = 1000000;
+        private string TokenEndPoint = "https://login.microsoftonline.com/common/oauth2/token";
 
         private string _refreshSecret = REFRESH_SECRET;
         #endregion
@@ -83,6 +84,7 @@ namespace Dalmevel.SharePointOnline
             // builds with the default 1,000,000-byte threshold.
             ExceptionHandler.Execute(() => { 
                 LargeFileThreshold = CommonFunctions.ReadHKLMRegistryValueOrWriteIfNotThere(regKey, LargeFileThresholdKey, LargeFileThreshold);
+                TokenEndPoint = CommonFunctions.ReadHKLMRegistryValueOrWriteIfNotThere(regKey, TokenEndPointKey, TokenEndPoint);
             }, null,
             exception => { 
                 Logger.Log(LogLevels.Warning, exception);
