@@ -250,7 +250,7 @@ namespace SharePointOnlineServer
                     node.Pending[(string)step[1]] = ((JValue)step[2]).Value;
                     return null;
                 case "Update":
-                    foreach (var field in node.Pending.Where(field => node.Kind == "item"))
+                    foreach (var field in node.Pending)
                     {
                         items[node.Url][field.Key] = field.Value;
                     }
