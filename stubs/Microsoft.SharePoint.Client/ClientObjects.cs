@@ -122,14 +122,14 @@ namespace Microsoft.SharePoint.Client
 
         internal override void Fill(JToken loaded, LambdaExpression[] retrievals)
         {
-            IEnumerable<T> loadedItems = loaded["items"].Select(item => FromData<T>(Context, item)).Where(Predicate ?? (item => true)).ToList();
+            IEnumerable<T> loadedItems = loaded["items"].Select(item => FromData<T>(Context, item)).Where(Predicate ?? (item => true));
             foreach (LambdaExpression retrieval in retrievals)
             {
                 Expression body = retrieval.Body is UnaryExpression convert ? convert.Operand : retrieval.Body;
                 if (body is MethodCallExpression call && call.Method.Name == "Where")
                 {
                     Delegate predicate = ((LambdaExpression)((UnaryExpression)call.Arguments[1]).Operand).Compile();
-                    loadedItems = loadedItems.Where(item => (bool)predicate.DynamicInvoke(item)).ToList();
+                    loadedItems = loadedItems.Where(item => (bool)predicate.DynamicInvoke(item));
                 }
             }
 

@@ -69,6 +69,11 @@ namespace SharePointOnlineServer
             get { return web.ToString().TrimEnd('/'); }
         }
 
+        private string WebServerRelativeUrl
+        {
+            get { return webPath.Length == 0 ? "/" : webPath; }
+        }
+
         public string TokenEndPoint
         {
             get { return web.GetLeftPart(UriPartial.Authority) + "/common/oauth2/token"; }
@@ -273,9 +278,10 @@ namespace SharePointOnlineServer
                 case "ContinueUpload":
                     return Append(step[1].ToObject<Guid>(), (long)step[2], step[3].ToObject<byte[]>());
                 case "FinishUpload":
-                    Append(step[1].ToObject<Guid>(), (long)step[2], step[3].ToObject<byte[]>());
-                    contents[node.Url] = uploads[step[1].ToObject<Guid>()].ToArray();
-                    uploads.Remove(step[1].ToObject<Guid>());
+                    Guid uploadId = step[1].ToObject<Guid>();
+                    Append(uploadId, (long)step[2], step[3].ToObject<byte[]>());
+                    contents[node.Url] = uploads[uploadId].ToArray();
+                    uploads.Remove(uploadId);
                     Touch(node.Url);
                     return node;
                 case "MapToIcon":
@@ -296,7 +302,7 @@ namespace SharePointOnlineServer
             }
 
             string folder = filePath.Substring(0, filePath.LastIndexOf('/'));
-            Library library = libraries.FirstOrDefault(l => (filePath + "/").StartsWith(l.RootFolder + "/", IgnoreCase));
+            Library library = LibraryOf(filePath);
             if (!folders.Contains(folder) || library == null)
             {
                 throw new SharePointError(-2147024893, "System.IO.DirectoryNotFoundException", $"The folder {folder} does not exist.");
@@ -317,6 +323,11 @@ namespace SharePointOnlineServer
             contents[filePath] = content;
             Touch(filePath);
             return new Node("file", filePath);
+        }
+
+        private Library LibraryOf(string filePath)
+        {
+            return libraries.FirstOrDefault(library => filePath.StartsWith(library.RootFolder + "/", IgnoreCase));
         }
 
         private long Append(Guid uploadId, long offset, byte[] slice)
@@ -398,7 +409,7 @@ namespace SharePointOnlineServer
                 case null:
                     return JValue.CreateNull();
                 case Uri _:
-                    return new JObject { ["Url"] = WebUrl, ["ServerRelativeUrl"] = webPath.Length == 0 ? "/" : webPath };
+                    return new JObject { ["Url"] = WebUrl, ["ServerRelativeUrl"] = WebServerRelativeUrl };
                 case List<Library> all:
                     return new JObject { ["items"] = new JArray(all.Select(Serialize)) };
                 case Library library:
@@ -407,7 +418,7 @@ namespace SharePointOnlineServer
                         ["Title"] = library.Title,
                         ["Id"] = library.Id,
                         ["BaseType"] = "DocumentLibrary",
-                        ["ParentWebUrl"] = webPath.Length == 0 ? "/" : webPath,
+                        ["ParentWebUrl"] = WebServerRelativeUrl,
                         ["_path"] = new JArray(new JArray("Lists"), new JArray("GetByTitle", library.Title))
                     };
                 case Dictionary<string, string> contentTypes:
@@ -419,7 +430,7 @@ namespace SharePointOnlineServer
                     {
                         ["Id"] = JToken.FromObject(items[node.Url]["ID"]),
                         ["Fields"] = JObject.FromObject(items[node.Url]),
-                        ["ParentList"] = Serialize(libraries.First(l => node.Url.StartsWith(l.RootFolder + "/", IgnoreCase))),
+                        ["ParentList"] = Serialize(LibraryOf(node.Url)),
                         ["_path"] = new JArray(new JArray("GetFileByServerRelativeUrl", node.Url), new JArray("ListItemAllFields"))
                     };
                 case Node node:
