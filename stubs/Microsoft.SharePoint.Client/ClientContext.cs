@@ -8,6 +8,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Net;
 using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace Microsoft.SharePoint.Client
@@ -57,7 +58,7 @@ namespace Microsoft.SharePoint.Client
         public void ExecuteQuery()
         {
             var body = new JObject { ["ops"] = new JArray(queue.Select(entry => entry.Key)) };
-            JObject answer = JObject.Parse(Encoding.UTF8.GetString(Send("POST", Url + "/_vti_bin/client.svc/ProcessQuery", body.ToString())));
+            JObject answer = JsonConvert.DeserializeObject<JObject>(Encoding.UTF8.GetString(Send("POST", Url + "/_vti_bin/client.svc/ProcessQuery", body.ToString())), new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
             if (answer["error"] is JObject error)
             {
                 throw new ServerException((string)error["message"], (int)error["code"], (string)error["type"]);
@@ -159,10 +160,6 @@ namespace Microsoft.SharePoint.Client
 
     public class ClientRequestException : Exception
     {
-        public ClientRequestException(string message)
-            : base(message)
-        {
-        }
     }
 
     public class PropertyOrFieldNotInitializedException : Exception
@@ -178,8 +175,6 @@ namespace Microsoft.SharePoint.Client.Utilities
 {
     public enum IconSize
     {
-        Size16,
-        Size32,
-        Size256
+        Size16
     }
 }

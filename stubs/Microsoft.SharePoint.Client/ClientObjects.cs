@@ -189,7 +189,6 @@ namespace Microsoft.SharePoint.Client
 
     public enum BaseType
     {
-        GenericList,
         DocumentLibrary
     }
 
@@ -354,9 +353,12 @@ namespace Microsoft.SharePoint.Client
             get { return Get<int>("Id"); }
         }
 
+        /// <summary>
+        /// The loaded fields. The site sends a date as {"Date": value}, so that text stays text.
+        /// </summary>
         public Dictionary<string, object> FieldValues
         {
-            get { return Get<JObject>("Fields").Properties().ToDictionary(pair => pair.Name, pair => ((JValue)pair.Value).Value); }
+            get { return Get<JObject>("Fields").Properties().ToDictionary(pair => pair.Name, pair => pair.Value is JObject date ? date["Date"].ToObject<DateTime>() : ((JValue)pair.Value).Value); }
         }
 
         public List ParentList

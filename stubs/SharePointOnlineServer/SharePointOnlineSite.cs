@@ -152,7 +152,7 @@ namespace SharePointOnlineServer
             }
             else if (path == webPath + "/_vti_bin/client.svc/ProcessQuery" && request.HttpMethod == "POST")
             {
-                Reply(context, "application/json", Encoding.UTF8.GetBytes(ProcessQuery(JObject.Parse(body)).ToString(Formatting.None)));
+                Reply(context, "application/json", Encoding.UTF8.GetBytes(ProcessQuery(JsonConvert.DeserializeObject<JObject>(body, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None })).ToString(Formatting.None)));
             }
             else if (contents.TryGetValue(path, out byte[] content))
             {
@@ -429,7 +429,7 @@ namespace SharePointOnlineServer
                     return new JObject
                     {
                         ["Id"] = JToken.FromObject(items[node.Url]["ID"]),
-                        ["Fields"] = JObject.FromObject(items[node.Url]),
+                        ["Fields"] = new JObject(items[node.Url].Select(field => new JProperty(field.Key, field.Value is DateTime date ? new JObject { ["Date"] = date } : (JToken)new JValue(field.Value)))),
                         ["ParentList"] = Serialize(LibraryOf(node.Url)),
                         ["_path"] = new JArray(new JArray("GetFileByServerRelativeUrl", node.Url), new JArray("ListItemAllFields"))
                     };

@@ -45,6 +45,11 @@ namespace Dalmevel.Tests
             var noStarter = Assert.Throws<DataAccessException>(() => new ServerLicenseDataAccessor(WriteLicence("<licence><users/></licence>")).Initialize());
             Assert.Equal(ErrorCodes.Generate(4, 19, 3, 3), noStarter.ErrorCode);
 
+            string braced = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lic{x}")).FullName;
+            File.WriteAllText(Path.Combine(braced, "bad.xml"), "<licence><starter>A</starter>");
+            var unfinished = Assert.Throws<DataAccessException>(() => new ServerLicenseDataAccessor(Path.Combine(braced, "bad.xml")).Initialize());
+            Assert.Equal(ErrorCodes.Generate(4, 19, 3, 3), unfinished.ErrorCode);
+
             Assert.Throws<ArgumentException>(() => new ServerLicenseDataAccessor(""));
         }
 

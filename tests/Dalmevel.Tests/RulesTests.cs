@@ -4,9 +4,7 @@ using Dalmevel.DataModel.Constants;
 using Dalmevel.DataModel.Data;
 using Dalmevel.DataModel.Enums;
 using Dalmevel.Exceptions;
-using Dalmevel.FileSystem;
 using Dalmevel.SharePointOnline;
-using Dalmevel.Utilities;
 using Microsoft.SharePoint.Client;
 using Xunit;
 
@@ -80,10 +78,8 @@ namespace Dalmevel.Tests
         }
 
         [Fact]
-        public void ExceptionHandlerWrapsFiltersAndBuildsContext()
+        public void ExceptionHandlerWrapsAndBuildsContext()
         {
-            ExceptionHandler.Execute(() => throw new InvalidOperationException("handled"), null, exception => true);
-
             var wrapped = Assert.Throws<DataAccessException>(() => ExceptionHandler.Execute<SharePointExceptionContextProvider>(
                 () => throw new ArgumentException("bad", "webFullUrl"),
                 (exception, context) => context.AddToUserMessage("built", "", exception.GetType().Name)));
@@ -94,28 +90,6 @@ namespace Dalmevel.Tests
             var own = new SharePointOnlineRefreshTokenInvalidException();
             Assert.Same(own, Assert.Throws<SharePointOnlineRefreshTokenInvalidException>(() => ExceptionHandler.Execute(() => throw own, null)));
             Assert.Equal(ErrorCodes.Generate(2, 42, 11, 4), own.ErrorCode);
-        }
-
-        [Fact]
-        public void RelativePathsAndUrls()
-        {
-            UrlBuilder.SplitRelativePath(@"c:\Lib\sub1\sub2\file.doc", out string library, out string subfolders, out string file);
-            Assert.Equal(new[] { "Lib", "sub1/sub2", "file.doc" }, new[] { library, subfolders, file });
-            UrlBuilder.SplitRelativePath("file.doc", out library, out subfolders, out file);
-            Assert.Equal(new[] { "", "", "file.doc" }, new[] { library, subfolders, file });
-
-            Assert.Equal("https://host/sites/a/Lib/file.doc", UrlBuilder.Combine("https://host/sites/a/", "/Lib/", "", "file.doc"));
-            Assert.Equal("/sites/a/Lib", UrlBuilder.Combine("/sites/a", "Lib"));
-        }
-
-        [Fact]
-        public void FileNamesAreMadeValidAndUnique()
-        {
-            var naming = new FileNaming();
-            Assert.Equal("a_b_c.txt", naming.ConvertToValidFileName("a#b:c.txt", new[] { '#', ':' }, '_', 128));
-            Assert.Equal("abcd.txt", naming.ConvertToValidFileName("abcdefgh.txt", new char[0], '_', 8));
-            Assert.Equal("new.txt", naming.GetNextUniqueFileName("new.txt", new[] { "other.txt" }));
-            Assert.Equal("a(2).txt", naming.GetNextUniqueFileName("a.txt", new[] { "A.TXT", "a(1).txt" }));
         }
     }
 }

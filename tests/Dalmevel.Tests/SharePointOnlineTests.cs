@@ -19,14 +19,17 @@ namespace Dalmevel.Tests
     /// </summary>
     public class SharePointOnlineTests : IDisposable
     {
+        private const string SettingsKey = @"SOFTWARE\Pribevel\Dalmevel";
         private readonly SharePointOnlineSite site = new SharePointOnlineSite("http://127.0.0.1:0/sites/dalmevel", "access", "refresh", "Documents:Dalmevel", "Invoices:Dalmevel,Invoice", "Plain:Other");
         private readonly SharePointDataStoreAccessor accessor;
+        private readonly object previousTokenEndPoint;
 
         public SharePointOnlineTests()
         {
             site.Start();
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Pribevel\Dalmevel"))
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SettingsKey))
             {
+                previousTokenEndPoint = key.GetValue("TokenEndPoint");
                 key.SetValue("TokenEndPoint", site.TokenEndPoint);
             }
 
@@ -37,6 +40,17 @@ namespace Dalmevel.Tests
         public void Dispose()
         {
             site.Dispose();
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SettingsKey))
+            {
+                if (previousTokenEndPoint == null)
+                {
+                    key.DeleteValue("TokenEndPoint", false);
+                }
+                else
+                {
+                    key.SetValue("TokenEndPoint", previousTokenEndPoint);
+                }
+            }
         }
 
         private string Archive(string relativePath, string content, params string[] metadata)
@@ -92,12 +106,15 @@ namespace Dalmevel.Tests
         [Fact]
         public void ArchiveSetsFoldersContentTypeAndMetadata()
         {
-            string reference = Archive("Documents/2026/Dec/report.txt", "first", "Customer=Acme", "DalmevelRecordLink=R1", "DalmevelRecordLinkType=Case", "ArchivedBy=me");
+            string reference = Archive("Documents/2026/Dec/report.txt", "first", "Due=2026-12-01T10:00:00", "DalmevelRecordLink=R1", "DalmevelRecordLinkType=Case", "ArchivedBy=me");
             Assert.Equal(site.WebUrl + "/Documents/2026/Dec/report.txt", reference);
             Assert.Equal(site.WebUrl + "/Documents/2026/Dec/report(1).txt", Archive("Documents/2026/Dec/report.txt", "second"));
 
-            DataStoreDocument document = Search("Documents", Eq("Customer", "Acme")).Single();
+            Assert.Equal(site.WebUrl + "/Documents/sub/a_b_c.txt", Archive(@"c:\Documents\sub\a#b&c.txt", "third"));
+
+            DataStoreDocument document = Search("Documents", Eq("Due", "2026-12-01T10:00:00")).Single();
             Assert.Equal(reference, document.DocumentReference);
+            Assert.Equal("2026-12-01T10:00:00", Field(document, "Due"));
             Assert.Equal("R1", Field(document, "DalmevelRecordLink"));
             Assert.Equal("Case", Field(document, "DalmevelRecordLinkType"));
             Assert.Equal("report", Field(document, "Title"));

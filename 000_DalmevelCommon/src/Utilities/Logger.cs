@@ -25,9 +25,14 @@ namespace Dalmevel.Utilities
             Write(level, exception.ToString());
         }
 
-        public static void Log(LogLevels level, Exception exception, string message)
+        public static void Log(LogLevels level, string message, Exception exception)
         {
             Write(level, $"{message}: {exception}");
+        }
+
+        public static void Log(LogLevels level, Exception exception, string message)
+        {
+            Log(level, message, exception);
         }
 
         public static void OperationStart(string operation)
