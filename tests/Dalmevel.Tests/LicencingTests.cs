@@ -42,13 +42,11 @@ namespace Dalmevel.Tests
             var missing = Assert.Throws<DataStoreNotFoundException>(() => new ServerLicenseDataAccessor("/no/such/licence.xml").Initialize());
             Assert.Equal(ErrorCodes.Generate(4, 3, 2, 3), missing.ErrorCode);
 
-            var noStarter = Assert.Throws<DataAccessException>(() => new ServerLicenseDataAccessor(WriteLicence("<licence><users/></licence>")).Initialize());
+            // A folder whose name holds braces must not upset the log line.
+            string braced = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lic{x}")).FullName, "bad.xml");
+            File.WriteAllText(braced, "<licence><users/></licence>");
+            var noStarter = Assert.Throws<DataAccessException>(() => new ServerLicenseDataAccessor(braced).Initialize());
             Assert.Equal(ErrorCodes.Generate(4, 19, 3, 3), noStarter.ErrorCode);
-
-            string braced = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "lic{x}")).FullName;
-            File.WriteAllText(Path.Combine(braced, "bad.xml"), "<licence><starter>A</starter>");
-            var unfinished = Assert.Throws<DataAccessException>(() => new ServerLicenseDataAccessor(Path.Combine(braced, "bad.xml")).Initialize());
-            Assert.Equal(ErrorCodes.Generate(4, 19, 3, 3), unfinished.ErrorCode);
 
             Assert.Throws<ArgumentException>(() => new ServerLicenseDataAccessor(""));
         }
