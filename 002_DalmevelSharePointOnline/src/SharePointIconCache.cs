@@ -151,11 +151,12 @@ namespace Dalmevel.SharePointOnline
 
                 using (WebResponse resp = uploadRequest.GetResponse())
                 using (Stream iconStream = resp.GetResponseStream())
+                using (Bitmap downloadedIcon = new Bitmap(iconStream))
                 {
                     Logger.Log(DataModel.Enums.LogLevels.Verbose, $"Adding icon for extension '{fileExtension}' to the icon cache.");
                     // Add throws if the extension is already cached; that exception is caught by
-                    // the handler and reported as false.
-                    fileIconsCache.Add(fileExtension, new Bitmap(iconStream));
+                    // the handler and reported as false. The cached copy does not need the stream.
+                    fileIconsCache.Add(fileExtension, new Bitmap(downloadedIcon));
                     returnValue = true;
                 }
             },
