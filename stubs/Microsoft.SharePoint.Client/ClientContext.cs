@@ -109,10 +109,8 @@ namespace Microsoft.SharePoint.Client
             }
 
             using (WebResponse response = request.GetResponse())
-            using (var content = new MemoryStream())
             {
-                response.GetResponseStream().CopyTo(content);
-                return content.ToArray();
+                return ClientObject.ReadAll(response.GetResponseStream());
             }
         }
     }
