@@ -871,7 +871,7 @@ namespace Dalmevel.SharePointOnline
 
                 // adding list ID here ... not sure whether we'll want this in the future but this prevents us
                 // changing the entire workflow.
-                dataStoreDocument.DataStoreProperties.Add("listId", item.ParentList.Id);
+                dataStoreDocument.DataStoreProperties.Add(SharePointItemPropertyNames.ListId, item.ParentList.Id);
 
                 GetMetadataForItem(item, dataStoreDocument);
 
@@ -891,7 +891,7 @@ namespace Dalmevel.SharePointOnline
         /// </summary>
         private static void GetPropertiesForItem(ListItem item, DataStoreDocument dataStoreDocument)
         {
-            dataStoreDocument.DataStoreProperties.Add("Id", item.Id);
+            dataStoreDocument.DataStoreProperties.Add(SharePointItemPropertyNames.Id, item.Id);
         }
 
         /// <summary>
@@ -1115,7 +1115,7 @@ namespace Dalmevel.SharePointOnline
                         // DataStoreFileAlreadyExistsException so callers can tell a name clash
                         // from other upload failures. Overwrite is false on this path, so an
                         // existing file of the same name raises this error.
-                        if (serverException.ServerErrorCode == -2130575257)
+                        if (serverException.ServerErrorCode == SharePointErrorCodeConstants.ServerExceptionFileAlreadyExists)
                         {
                             // File already Exists:
                             // https://msdn.microsoft.com/en-us/library/dn179358.aspx
@@ -1128,7 +1128,7 @@ namespace Dalmevel.SharePointOnline
                     {
                         // A 400 from the single-request upload is reported as a size-limit error;
                         // the status is found only by looking for "400" in the exception message.
-                        if (exception.Message.Contains("400"))
+                        if (exception.Message.Contains(SharePointErrorCodeConstants.WebExceptionBadRequest))
                         {
                             DataStoreFileSizeLimitExceededException e = new DataStoreFileSizeLimitExceededException(String.Format("WebException Bad Request was throw from the Client Object Model, it may be due to exceeding the file size limit for uploads."));
                             throw e;
@@ -1324,7 +1324,7 @@ namespace Dalmevel.SharePointOnline
                             return true;
                         });
 
-                        if (serverException.ServerErrorCode == -2130575257)
+                        if (serverException.ServerErrorCode == SharePointErrorCodeConstants.ServerExceptionFileAlreadyExists)
                         {
                             // File already Exists:
                             // https://msdn.microsoft.com/en-us/library/dn179358.aspx
@@ -1336,7 +1336,7 @@ namespace Dalmevel.SharePointOnline
                     else if (exception is System.Net.WebException)
                     {
                         // LargeFiles give 400s
-                        if (exception.Message.Contains("400"))
+                        if (exception.Message.Contains(SharePointErrorCodeConstants.WebExceptionBadRequest))
                         {
                             DataStoreFileSizeLimitExceededException e = new DataStoreFileSizeLimitExceededException(String.Format("WebException Bad Request was throw from the Client Object Model, it may be due to exceeding the file size limit for uploads."));
                             throw e;
