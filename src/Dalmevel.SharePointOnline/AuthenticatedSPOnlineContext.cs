@@ -30,7 +30,7 @@ namespace Dalmevel.SharePointOnline
             // Every request this context sends passes through this handler, so the bearer token
             // and user agent are attached to each call, including file downloads made with this
             // context.
-            ExecutingWebRequest += new EventHandler<WebRequestEventArgs>(ClaimsClientContext_ExecutingWebRequest);
+            ExecutingWebRequest += ClaimsClientContext_ExecutingWebRequest;
         }
 
         /// <summary>
@@ -102,7 +102,7 @@ namespace Dalmevel.SharePointOnline
                 List targetList = GetList(targetLibrary);
                 // The name filter runs on the server, so only matching content types come back,
                 // and only after the ExecuteQuery below.
-                IEnumerable<Microsoft.SharePoint.Client.ContentType> matchingContentType = LoadQuery(targetList.ContentTypes.Where<Microsoft.SharePoint.Client.ContentType>((Microsoft.SharePoint.Client.ContentType c) => c.Name == contentTypeName));
+                IEnumerable<ContentType> matchingContentType = LoadQuery(targetList.ContentTypes.Where(c => c.Name == contentTypeName));
                 ExecuteQuery();
                 // If several content types share the name, the first one returned is used.
                 resultContentType = matchingContentType.FirstOrDefault();

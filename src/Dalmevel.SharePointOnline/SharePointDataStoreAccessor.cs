@@ -1119,9 +1119,7 @@ namespace Dalmevel.SharePointOnline
                         {
                             // File already Exists:
                             // https://msdn.microsoft.com/en-us/library/dn179358.aspx
-                            DataStoreFileAlreadyExistsException uploadException = new DataStoreFileAlreadyExistsException(String.Format("File already exists exception was throw from the Client Object Model: {0}", fileCreationInformation.Url));
-
-                            throw uploadException;
+                            throw new DataStoreFileAlreadyExistsException(String.Format("File already exists exception was throw from the Client Object Model: {0}", fileCreationInformation.Url));
                         }
                     }
                     else if (exception is System.Net.WebException)
@@ -1130,8 +1128,7 @@ namespace Dalmevel.SharePointOnline
                         // the status is found only by looking for "400" in the exception message.
                         if (exception.Message.Contains(SharePointErrorCodeConstants.WebExceptionBadRequest))
                         {
-                            DataStoreFileSizeLimitExceededException e = new DataStoreFileSizeLimitExceededException(String.Format("WebException Bad Request was throw from the Client Object Model, it may be due to exceeding the file size limit for uploads."));
-                            throw e;
+                            throw new DataStoreFileSizeLimitExceededException("WebException Bad Request was throw from the Client Object Model, it may be due to exceeding the file size limit for uploads.");
                         }
                     }
 
@@ -1328,9 +1325,7 @@ namespace Dalmevel.SharePointOnline
                         {
                             // File already Exists:
                             // https://msdn.microsoft.com/en-us/library/dn179358.aspx
-                            DataStoreFileAlreadyExistsException uploadException = new DataStoreFileAlreadyExistsException(String.Format("File already exists exception was throw from the Client Object Model: {0}", ""));
-
-                            throw uploadException;
+                            throw new DataStoreFileAlreadyExistsException(String.Format("File already exists exception was throw from the Client Object Model: {0}", ""));
                         }
                     }
                     else if (exception is System.Net.WebException)
@@ -1338,8 +1333,7 @@ namespace Dalmevel.SharePointOnline
                         // LargeFiles give 400s
                         if (exception.Message.Contains(SharePointErrorCodeConstants.WebExceptionBadRequest))
                         {
-                            DataStoreFileSizeLimitExceededException e = new DataStoreFileSizeLimitExceededException(String.Format("WebException Bad Request was throw from the Client Object Model, it may be due to exceeding the file size limit for uploads."));
-                            throw e;
+                            throw new DataStoreFileSizeLimitExceededException("WebException Bad Request was throw from the Client Object Model, it may be due to exceeding the file size limit for uploads.");
                         }
 
                         // Look for a 401 if the token is invalid
@@ -1350,8 +1344,7 @@ namespace Dalmevel.SharePointOnline
                         {
                             if ((webException.Response as System.Net.HttpWebResponse).StatusCode == System.Net.HttpStatusCode.Unauthorized)
                             {
-                                DataStoreAuthenticationException e = new DataStoreAuthenticationException("", webException);
-                                throw e;
+                                throw new DataStoreAuthenticationException("", webException);
                             }
                         }
                     }
@@ -1419,9 +1412,7 @@ namespace Dalmevel.SharePointOnline
                     if (subfolderOffset > 5)
                     {
                         Logger.Log(LogLevels.Error, "The target library search keeps throwing a View Threshold exception (>5 times). Aborting AutoRename operation.");
-                        AutoRenameException autoRenameException = new AutoRenameException();
-
-                        throw autoRenameException;
+                        throw new AutoRenameException();
                     }
                 }
             } while (!alreadyCompleted);

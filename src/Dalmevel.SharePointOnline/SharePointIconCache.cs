@@ -139,7 +139,7 @@ namespace Dalmevel.SharePointOnline
             ExceptionHandler.Execute(
             () =>
             {
-                Logger.Log(DataModel.Enums.LogLevels.Verbose, $"Trying to download icon from SharePoint with UseDefaultCredentials = {useDefaultCredentials.ToString()}.");
+                Logger.Log(DataModel.Enums.LogLevels.Verbose, $"Trying to download icon from SharePoint with UseDefaultCredentials = {useDefaultCredentials}.");
                 WebRequest uploadRequest = WebRequest.Create(iconUrl);
 
                 // If we've had an authentication failure we can't authenticate directly, revert back to
