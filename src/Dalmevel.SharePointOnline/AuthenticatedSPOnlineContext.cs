@@ -30,7 +30,7 @@ namespace Dalmevel.SharePointOnline
             // Every request this context sends passes through this handler, so the bearer token
             // and user agent are attached to each call, including file downloads made with this
             // context.
-            ExecutingWebRequest += ClaimsClientContext_ExecutingWebRequest;
+            ExecutingWebRequest += AuthenticatedSPOnlineContext_ExecutingWebRequest;
         }
 
         /// <summary>
@@ -146,7 +146,7 @@ namespace Dalmevel.SharePointOnline
         /// </summary>
         /// <param name="sender">the sender of the event.</param>
         /// <param name="e">the web request event arguments.</param>
-        void ClaimsClientContext_ExecutingWebRequest(object sender, WebRequestEventArgs e)
+        void AuthenticatedSPOnlineContext_ExecutingWebRequest(object sender, WebRequestEventArgs e)
         {
             // Append the OAuth token to the authorization header.
             e.WebRequestExecutor.WebRequest.Headers[HttpRequestHeader.Authorization] = "Bearer " + AccessToken;

@@ -64,7 +64,7 @@ namespace Dalmevel.SharePointOnline
             string fullQueryPart = queryPart + rowLimitPart;
 
             //Check Scope
-            string camlQueryView = dataStoreQuery.Recursive ? camlQueryViewScopeRecursive : string.Empty;
+            string viewScope = dataStoreQuery.Recursive ? camlQueryViewScopeRecursive : string.Empty;
 
             //Build View Fields
             string viewFields = "<ViewFields>";
@@ -93,7 +93,7 @@ namespace Dalmevel.SharePointOnline
             viewFields += "</ViewFields>";
 
             //Build out the CAML string
-            string camlStringResult = string.Format(CamlQueryView, camlQueryView, fullQueryPart + viewFields);
+            string camlStringResult = string.Format(CamlQueryView, viewScope, fullQueryPart + viewFields);
 
             return camlStringResult;
         }
@@ -175,7 +175,7 @@ namespace Dalmevel.SharePointOnline
 
             // CAML And/Or take exactly two children, so longer lists are first reshaped into
             // nested pairs.
-            QueryLogicStatement queryLogicStatementWithIntegerBoundNodes = PrepareQueryLogicStatementForQuery(queryLogicStatement);
+            QueryLogicStatement pairedQueryLogicStatement = PrepareQueryLogicStatementForQuery(queryLogicStatement);
 
             string sharePointCommand = string.Empty;
             switch (queryLogicStatement.QueryLogicStatementType)
@@ -202,8 +202,8 @@ namespace Dalmevel.SharePointOnline
             return string.Format(
                 "<{0}>{1}{2}</{0}>",
                 sharePointCommand,
-                ConvertQueryStatementToCAML(queryLogicStatementWithIntegerBoundNodes.QueryStatements[0]),
-                ConvertQueryStatementToCAML(queryLogicStatementWithIntegerBoundNodes.QueryStatements[1])
+                ConvertQueryStatementToCAML(pairedQueryLogicStatement.QueryStatements[0]),
+                ConvertQueryStatementToCAML(pairedQueryLogicStatement.QueryStatements[1])
             );
         }
 

@@ -246,12 +246,12 @@ namespace Dalmevel.SharePointOnline
                 };
 
             // Copy the rest into metadata collection
-            var unchecked_metadata = new[] { "DalmevelRecordLink", "DalmevelRecordLinkType", "DocumentType", "ArchivedBy" };
+            var excludedMetadataKeys = new[] { "DalmevelRecordLink", "DalmevelRecordLinkType", "DocumentType", "ArchivedBy" };
             // The record link, link type and document type go to dedicated fields and ArchivedBy
             // is dropped; all other keys are written as list item fields of the same name.
             foreach (KeyValuePair<string, object> meta in metadata)
             {
-                if (unchecked_metadata.Contains(meta.Key))
+                if (excludedMetadataKeys.Contains(meta.Key))
                     continue;
 
                 recordUploadData.Metadata.Add(new MetadataItem() { FieldName = meta.Key, Value = meta.Value });
@@ -978,9 +978,9 @@ namespace Dalmevel.SharePointOnline
             }
 
             //we might have an extra / on the front or back, which we don't need and causes a mess
-            string trimSubFolderses = subFolders.Trim(new char[] { '/' });
+            string trimmedSubFolders = subFolders.Trim(new char[] { '/' });
 
-            string[] subFolderCollection = trimSubFolderses.Split('/');
+            string[] subFolderCollection = trimmedSubFolders.Split('/');
 
             Folder subFolder = list.RootFolder;
 
@@ -1190,15 +1190,15 @@ namespace Dalmevel.SharePointOnline
                         remoteFileName = recordUploadData.RemoteFileName;
                     }
 
-                    // Construct the server relative sub folder path
-                    string serverRelativeFolderName = String.IsNullOrEmpty(recordUploadData.RemoteSubfolders) ? UrlBuilder.Combine(recordUploadData.TargetLibrary, remoteFileName) : UrlBuilder.Combine(recordUploadData.TargetLibrary, recordUploadData.RemoteSubfolders, remoteFileName);
+                    // Construct the web relative path of the file
+                    string webRelativeFileUrl = String.IsNullOrEmpty(recordUploadData.RemoteSubfolders) ? UrlBuilder.Combine(recordUploadData.TargetLibrary, remoteFileName) : UrlBuilder.Combine(recordUploadData.TargetLibrary, recordUploadData.RemoteSubfolders, remoteFileName);
 
                     // The path is made to start with a slash, so combining it with the site URL
                     // gives an absolute file URL and not one relative to the library.
-                    if (!serverRelativeFolderName.StartsWith("/"))
-                        serverRelativeFolderName = "/" + serverRelativeFolderName;
+                    if (!webRelativeFileUrl.StartsWith("/"))
+                        webRelativeFileUrl = "/" + webRelativeFileUrl;
 
-                    string fullUrl = UrlBuilder.Combine(recordUploadData.DataStoreLocation, serverRelativeFolderName);
+                    string fullUrl = UrlBuilder.Combine(recordUploadData.DataStoreLocation, webRelativeFileUrl);
 
                     try
                     {
@@ -1223,7 +1223,7 @@ namespace Dalmevel.SharePointOnline
                     Logger.Log(LogLevels.Info, "Setting metadata");
 
                     // Set metadata fields
-                    string spFileRelativeUrl = UrlBuilder.Combine(list.ParentWebUrl, serverRelativeFolderName);
+                    string spFileRelativeUrl = UrlBuilder.Combine(list.ParentWebUrl, webRelativeFileUrl);
 
                     if (!spFileRelativeUrl.StartsWith("/"))
                         spFileRelativeUrl = "/" + spFileRelativeUrl;
@@ -1523,7 +1523,7 @@ namespace Dalmevel.SharePointOnline
             Logger.Log(LogLevels.Info, "Refreshing Token");
 
             bool result;
-            Exception innerException = null;
+            Exception refreshException = null;
 
             try
             {
@@ -1535,7 +1535,7 @@ namespace Dalmevel.SharePointOnline
             catch (Exception exception)
             {
                 result = false;
-                innerException = new SharePointOnlineRefreshTokenInvalidException(exception.Message, exception.InnerException);
+                refreshException = new SharePointOnlineRefreshTokenInvalidException(exception.Message, exception.InnerException);
             }
 
             if (!result)
@@ -1543,7 +1543,7 @@ namespace Dalmevel.SharePointOnline
                 Logger.Log(LogLevels.Warning,"Could not refresh AccessToken using RefreshToken");
                 // Failing to refresh always throws, so each retry pattern in this class makes only
                 // one extra attempt and never loops.
-                throw innerException ?? new SharePointOnlineRefreshTokenInvalidException();
+                throw refreshException ?? new SharePointOnlineRefreshTokenInvalidException();
             }
         }
 

@@ -140,16 +140,16 @@ namespace Dalmevel.SharePointOnline
             () =>
             {
                 Logger.Log(DataModel.Enums.LogLevels.Verbose, $"Trying to download icon from SharePoint with UseDefaultCredentials = {useDefaultCredentials}.");
-                WebRequest uploadRequest = WebRequest.Create(iconUrl);
+                WebRequest iconRequest = WebRequest.Create(iconUrl);
 
                 // If we've had an authentication failure we can't authenticate directly, revert back to
                 // default credentials and use those.
                 if (useDefaultCredentials)
                 {
-                    uploadRequest.UseDefaultCredentials = true;
+                    iconRequest.UseDefaultCredentials = true;
                 }
 
-                using (WebResponse resp = uploadRequest.GetResponse())
+                using (WebResponse resp = iconRequest.GetResponse())
                 using (Stream iconStream = resp.GetResponseStream())
                 using (Bitmap downloadedIcon = new Bitmap(iconStream))
                 {
