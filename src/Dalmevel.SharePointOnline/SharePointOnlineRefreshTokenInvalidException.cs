@@ -12,7 +12,7 @@ namespace Dalmevel.SharePointOnline
     /// <remarks>
     /// This class and its members should be serializable.
     /// </remarks>
-    [ErrorCodeAttribute(2, 42, 11, 4)]
+    [ErrorCode(2, 42, 11, 4)]
     public class SharePointOnlineRefreshTokenInvalidException : DataAccessException
     {
         /// <summary>
