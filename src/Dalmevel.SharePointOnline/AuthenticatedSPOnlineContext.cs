@@ -55,7 +55,7 @@ namespace Dalmevel.SharePointOnline
                 exceptionContext.AddToUserMessage(
                     "Error retrieving list from SharePoint Library",
                     $"Error retrieving list from SharePoint Library: {targetLibrary}",
-                    $"Please Contact your administrator."
+                    "Please Contact your administrator."
                 );
 
                 exceptionContext.AddToAdminMessage(
